@@ -81,9 +81,9 @@ namespace CopyMails
                 {
                     if(xmlNode.Name == "data")
                     {
-                        // Takes the second child node as the value text; this depends on the
-                        // whitespace layout of the resx data element.
-                        using (Stream xmlStreamValue = new MemoryStream(utf8WithBOM.GetBytes(xmlNode.ChildNodes[1].InnerText)))
+                        // Takes the text of the value element, whatever whitespace or comment
+                        // stands beside it in the resx data element.
+                        using (Stream xmlStreamValue = new MemoryStream(utf8WithBOM.GetBytes(xmlNode["value"].InnerText)))
                         {
                             string path = (splittedLang.Length == 2) ? Path.Combine(basePath.Substring(0, basePath.Length - "\\Resources".Length), "Templates", "Mails", string.Format("{0}pl.html", xmlNode.Attributes["name"].Value))
                                                                      : Path.Combine(basePath.Substring(0, basePath.Length - "\\Resources".Length), "Templates", "Mails", string.Format("{0}{1}.html", xmlNode.Attributes["name"].Value, splittedLang[1].Substring(0, 2)));
