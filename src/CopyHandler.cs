@@ -70,6 +70,7 @@ namespace CopyMails
                 // Reads past the first node before handing the reader to XmlDocument.Load.
                 xmlReader.Read();
                 xmlDoc.Load(xmlReader);
+                xmlReader.Close();
 
                 string[] splittedLang = mailFile.Split('.');
 
