@@ -180,9 +180,9 @@ namespace CopyMails
             RemoveReadOnly(filePathAltum);
             RemoveReadOnly(filePathXL);
 
-            Encoding encodingAltum = new UTF8Encoding(true);
-            File.WriteAllText(filePathAltum, templateTextAltum, encodingAltum);
-            File.WriteAllText(filePathXL, templateTextXL, encodingAltum);
+            Encoding encoding = new UTF8Encoding(true);
+            File.WriteAllText(filePathAltum, templateTextAltum, encoding);
+            File.WriteAllText(filePathXL, templateTextXL, encoding);
         }
 
         public static void CreateSQL()
