@@ -117,7 +117,7 @@ namespace CopyMails
             string templateTextAltum = File.ReadAllText(Path.Combine(dataDir, "SqlAltum", templateName));
             string templateTextXL = File.ReadAllText(Path.Combine(dataDir, "SqlXL", templateName));
 
-            int size = 0;
+            int index = 0;
             foreach(var resourceFile in resourceFilePaths)
             {
                 string resxFilePath = Path.Combine(basePath, resourceFile);
@@ -164,14 +164,14 @@ namespace CopyMails
                 // Single quotes are doubled so the XML can sit inside a SQL string literal.
                 string resourceXML = cuttedLines.Replace("'", "''");
 
-                string resourceName = string.Format("xml_{0}", size);
+                string resourceName = string.Format("xml_{0}", index);
 
                 // Replace affects every occurrence, so "xml_1" would also match the start of
                 // "xml_10" or above if those ever existed.
                 templateTextAltum = templateTextAltum.Replace(resourceName, resourceXML);
                 templateTextXL = templateTextXL.Replace(resourceName, resourceXML);
 
-                size++;
+                index++;
             }
 
             string filePathAltum = Path.Combine(dataDir, "SqlAltum", sqlName);
