@@ -124,7 +124,7 @@ namespace CopyMails
                 List<string> lines = File.ReadAllLines(resxFilePath).ToList();
 
                 List<int> indicies = new List<int>();
-                bool check = false;
+                bool inComment = false;
                 // Walks backwards so RemoveAt and RemoveRange do not shift lines not yet visited;
                 // this removes every comment element, whether on one line or several.
                 for(int i = lines.Count - 1; i >= 0; i--)
@@ -137,7 +137,7 @@ namespace CopyMails
                     {
                         // A closing tag on its own line starts a multi-line comment; each line is
                         // collected until the opening tag appears.
-                        check = true;
+                        inComment = true;
                         indicies.Add(i);
                     }
                     else if (lines[i].TrimStart().StartsWith("<comment>"))
@@ -147,9 +147,9 @@ namespace CopyMails
                         // lowest, and the count gives the length of the range to remove.
                         lines.RemoveRange(indicies[indicies.Count - 1], indicies.Count);
                         indicies.Clear();
-                        check = false;
+                        inComment = false;
                     }
-                    else if (check)
+                    else if (inComment)
                     {
                         indicies.Add(i);
                     }
